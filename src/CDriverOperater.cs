@@ -122,9 +122,9 @@ namespace DriverCaller
             {
                 if (drive.DriveType == DriveType.Fixed || drive.DriveType == DriveType.Removable)
                 {
-                    // Name is like "C:\", and the first two characters give the device name "C:"
-                    // that QueryDosDevice expects.
-                    filterStr += "\"" + GetDriveMapping(drive.Name.Substring(0, 2)) + "\",";
+                    // Name is like "C:\", and without its trailing backslash it gives the device
+                    // name "C:" that QueryDosDevice expects (off Windows, a mount point such as "/").
+                    filterStr += "\"" + GetDriveMapping(drive.Name.TrimEnd('\\')) + "\",";
                 }
             }
             // With no qualifying drives, this removes the comma that ends the fixed prefix.
@@ -204,8 +204,7 @@ namespace DriverCaller
                 {
                     //create a process info
                     process = new Process();
-                    // The file is started by its bare name, so the working directory is what
-                    // locates it.
+                    // The file is started by its full path, and runs from its own folder.
                     process.StartInfo.WorkingDirectory = file.DirectoryName;
                     if (BShowWindow)
                     {
@@ -215,7 +214,7 @@ namespace DriverCaller
                     {
                         process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     }
-                    process.StartInfo.FileName = file.Name;
+                    process.StartInfo.FileName = file.FullName;
                     // This verb asks the shell to run the file with administrator rights.
                     process.StartInfo.Verb = "RunAs";
 
