@@ -99,16 +99,16 @@ namespace DriverCaller
         {
             bool bRet = false;
             // Every line containing the marker text after its first character is replaced whole by
-            // the drive list.
+            // the drive list, and so is a drive list that an earlier start wrote in its place.
             string[] strs = File.ReadAllLines(strFile, System.Text.Encoding.Default);
             for (int i = 0; i < strs.Length; i++)
             {
-                if (strs[i].IndexOf("TrueCryptVolume") > 0)
+                if (strs[i].IndexOf("TrueCryptVolume") > 0 || strs[i].StartsWith(@"HKR,,""Extensions"",0x00010000"))
                 {
                     strs[i] = GetFilterVolumeStr();
                 }
             }
-            File.WriteAllLines(strFile, strs);
+            File.WriteAllLines(strFile, strs, System.Text.Encoding.Default);
             return bRet;
         }
         //找出所有可用的盘符构造Driver的注册表挂载，其他盘符过滤掉少部分的0级盘符写入可能造成蓝屏

@@ -57,6 +57,11 @@ namespace DriverCaller.Tests
             Assert.Contains("\"" + rootDevice + "\"", lines[1]);
             Assert.Equal(lines[1] + "\n", File.ReadAllText(Path.Combine(arch, "filter.log")));
             Assert.True(SpinWait.SpinUntil(() => Companions().Length == 1, 5000));
+
+            // A later start refreshes the drive list that an earlier one wrote.
+            File.WriteAllText(inf, File.ReadAllText(inf).Replace("\"" + rootDevice + "\"", "\"/dev/gone\""));
+            Run("start");
+            Assert.Equal(lines, File.ReadAllLines(inf));
         }
 
         [Fact]
