@@ -68,11 +68,20 @@ namespace DriverCaller
 
                 foreach (Process myProcess in myProcesses)
                 {
-                    // CloseMainWindow returns false when the process has no main window, such as a
-                    // hidden one, so those instances are killed instead.
-                    if(!myProcess.CloseMainWindow())
+                    try
                     {
-                        myProcess.Kill();
+                        // CloseMainWindow returns false when the process has no main window, such as
+                        // a hidden one, so those instances are killed instead. Either way the stop
+                        // script waits until the instance has ended.
+                        if(!myProcess.CloseMainWindow())
+                        {
+                            myProcess.Kill();
+                        }
+                        myProcess.WaitForExit();
+                    }
+                    catch(System.Exception e)
+                    {
+                        Console.Write(e.Message);
                     }
                 }
             }
