@@ -27,6 +27,8 @@ namespace DriverCaller
     };
     public class CDriverHelper
     {
+        // The start of the drive list line that RefreshInfFile writes and later finds again.
+        private const string FilterVolumePrefix = @"HKR,,""Extensions"",0x00010000";
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
         public static extern bool DefineDosDevice(int flags,string devname,string path);
         /// <summary>
@@ -112,7 +114,7 @@ namespace DriverCaller
             string[] strs = File.ReadAllLines(strFile, System.Text.Encoding.Default);
             for (int i = 0; i < strs.Length; i++)
             {
-                if (strs[i].IndexOf("TrueCryptVolume") > 0 || strs[i].StartsWith(@"HKR,,""Extensions"",0x00010000"))
+                if (strs[i].IndexOf("TrueCryptVolume") > 0 || strs[i].StartsWith(FilterVolumePrefix))
                 {
                     strs[i] = GetFilterVolumeStr();
                 }
@@ -125,7 +127,7 @@ namespace DriverCaller
         {
             // With drives C: and D: this yields
             // HKR,,"Extensions",0x00010000,"\Device\HarddiskVolume2","\Device\HarddiskVolume3".
-            string filterStr = @"HKR,,""Extensions"",0x00010000,";
+            string filterStr = FilterVolumePrefix + ",";
             DriveInfo[] Drive = DriveInfo.GetDrives();
             foreach (DriveInfo drive in Drive)
             {
