@@ -61,8 +61,6 @@ namespace DriverCaller
 
         public void StopDrivers()
         {
-            // This instance is never started or used.
-            System.Diagnostics.Process c = new  System.Diagnostics.Process();
             try
             {
                 System.Diagnostics.Process[] myProcesses;
@@ -108,7 +106,6 @@ namespace DriverCaller
         //刷新inf文件，安装Driver的时候必须刷新，不然可能安装失败
         private bool RefreshInfFile(string strFile)                          
         {
-            bool bRet = false;
             // Every line containing the marker text after its first character is replaced whole by
             // the drive list, and so is a drive list that an earlier start wrote in its place.
             string[] strs = File.ReadAllLines(strFile, System.Text.Encoding.Default);
@@ -120,7 +117,7 @@ namespace DriverCaller
                 }
             }
             File.WriteAllLines(strFile, strs, System.Text.Encoding.Default);
-            return bRet;
+            return false;
         }
         //找出所有可用的盘符构造Driver的注册表挂载，其他盘符过滤掉少部分的0级盘符写入可能造成蓝屏
         private string GetFilterVolumeStr()         
@@ -240,7 +237,7 @@ namespace DriverCaller
                 }
                 catch (System.Exception ex)
                 {
-                    System.Console.WriteLine("Exception Occurred :{0},{1}", ex.Message, ex.StackTrace.ToString());
+                    System.Console.WriteLine("Exception Occurred :{0},{1}", ex.Message, ex.StackTrace);
                 }
             }
             return iRetPid;
