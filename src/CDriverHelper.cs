@@ -125,8 +125,8 @@ namespace DriverCaller
             // With drives C: and D: this yields
             // HKR,,"Extensions",0x00010000,"\Device\HarddiskVolume2","\Device\HarddiskVolume3".
             string filterStr = FilterVolumePrefix + ",";
-            DriveInfo[] Drive = DriveInfo.GetDrives();
-            foreach (DriveInfo drive in Drive)
+            DriveInfo[] drives = DriveInfo.GetDrives();
+            foreach (DriveInfo drive in drives)
             {
                 if (drive.DriveType == DriveType.Fixed || drive.DriveType == DriveType.Removable)
                 {
@@ -201,11 +201,11 @@ namespace DriverCaller
             return ostype;
         }
         //执行一个bat文件或者exe文件
-        private int RunApp(string strFile, bool WaitForExist, bool BShowWindow)      
+        private int RunApp(string strFile, bool WaitForExit, bool BShowWindow)      
         {
             int iRetPid = 0;
             FileInfo file = new FileInfo(strFile);
-            if (file .Exists)
+            if (file.Exists)
             {
                 Process process = null;
                 try
@@ -227,7 +227,7 @@ namespace DriverCaller
                     process.StartInfo.Verb = "RunAs";
 
                     process.Start();
-                    if (WaitForExist)
+                    if (WaitForExit)
                     {
                         process.WaitForExit();
                     }
