@@ -89,6 +89,7 @@ namespace DriverCaller
             {
                 Console.Write(e.Message);
             }
+            finally
             {
                 // This block runs whether or not closing the processes threw, so the stop script
                 // still runs.
